@@ -88,8 +88,12 @@ namespace Lime
 			[DispId(919)]
 			get;
 		}
-	}
 
-	[TypeIdentifier("908CAFD0-7640-11D3-9325-444553540000", "Lime.IApplicationEvents_ShutDownEventHandler")]
-	public delegate void IApplicationEvents_ShutDownEventHandler(ref bool Cancel);
+		[DispId(380)]
+		int MessageBox([In, MarshalAs(UnmanagedType.BStr)] string Prompt, [In] int Type, [In, MarshalAs(UnmanagedType.BStr)] string Caption, [In, MarshalAs(UnmanagedType.BStr)] string Button1, [In, MarshalAs(UnmanagedType.BStr)] string Button2, [In, MarshalAs(UnmanagedType.BStr)] string Button3, [In, MarshalAs(UnmanagedType.BStr)] string HelpText);
+
+		[DispId(905)]
+		[return: MarshalAs(UnmanagedType.Interface)]
+		MenuItem AddMenuItem([In, MarshalAs(UnmanagedType.BStr)] string Caption);
+	}
 }

@@ -89,6 +89,19 @@ namespace Nordalix.AutoUpdate.ReleaseInfo {
         }
 
         /// <summary>
+        /// Return true if the given version is still in the channel's list of versions, otherwise false.
+        /// Throws on network error.
+        /// </summary>
+        public bool StillPublished(string channel, string product, Version currentVersion, Version version) {
+            try {
+                return GetAvailableVersions(channel, product, currentVersion).Any(available => SameVersion(available, version));
+            } catch (WebException ex) when (ex.Response is HttpWebResponse httpResponse && httpResponse.StatusCode == HttpStatusCode.NotFound) {
+                httpResponse.Dispose();
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Return true if the given full version is still visible, otherwise false.
         /// Hidden releases are not available for autoupdate. Throws on network error.
         /// </summary>
