@@ -108,7 +108,11 @@ namespace Nordalix.LimeMaintenanceService
             }
 
             var cert = (CryptProviderCert)Marshal.PtrToStructure(certPtr, typeof(CryptProviderCert));
-            info.Signer = new X509Certificate2(cert.pCert);
+            // from the encoded bytes: Mono can't take a certificate from a native handle
+            var context = (CertContext)Marshal.PtrToStructure(cert.pCert, typeof(CertContext));
+            var encoded = new byte[context.cbCertEncoded];
+            Marshal.Copy(context.pbCertEncoded, encoded, 0, encoded.Length);
+            info.Signer = new X509Certificate2(encoded);
 
             if (signer.csCounterSigners == 0)
             {
@@ -172,6 +176,15 @@ namespace Nordalix.LimeMaintenanceService
         {
             public uint cbStruct;
             public IntPtr pCert;
+        }
+
+        private struct CertContext
+        {
+            public uint dwCertEncodingType;
+            public IntPtr pbCertEncoded;
+            public uint cbCertEncoded;
+            public IntPtr pCertInfo;
+            public IntPtr hCertStore;
         }
 
         private struct CryptProviderSigner
