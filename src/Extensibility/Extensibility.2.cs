@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 namespace Extensibility
 {
     [Guid("289E9AF1-4973-11D1-AE81-00A0C90F26F4")]
-    [TypeIdentifier("ac0714f2-3d04-11d1-ae7d-00a0c90f26f4", "Extensibility.ext_ConnectMode")]
     public enum ext_ConnectMode : int
     {
         ext_cm_AfterStartup = 0,
@@ -18,7 +17,6 @@ namespace Extensibility
 
     [ComImport]
     [Guid("B65AD801-ABAF-11D0-BB8B-00A0C90F2744")]
-    [TypeIdentifier]
     public interface IDTExtensibility2
     {
         [MethodImpl(MethodImplOptions.InternalCall)]

@@ -6,7 +6,6 @@ namespace Extensibility
     /// Possible values for <see cref="IDTExtensibility2.OnDisconnection"/>
     /// </summary>
     [System.Runtime.InteropServices.GuidAttribute("289E9AF2-4973-11D1-AE81-00A0C90F26F4")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute("ac0714f2-3d04-11d1-ae7d-00a0c90f26f4", "Extensibility.ext_DisconnectMode")]
     public enum ext_DisconnectMode
     {        
         ext_dm_HostShutdown = 0,        

@@ -7,7 +7,6 @@ namespace LDE
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.GuidAttribute("05D5F901-3218-11D4-847A-0050DA346D7F")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute]
     public interface Database
     {
         /// <summary>
@@ -34,7 +33,6 @@ namespace LDE
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.GuidAttribute("05D5F902-3218-11D4-847A-0050DA346D7F")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute]
     public interface User
     {
         /// <summary>
@@ -54,7 +52,6 @@ namespace LDE
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.GuidAttribute("05D5F903-3218-11D4-847A-0050DA346D7F")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute]
     public interface Record
     {
         /// <summary>
@@ -92,7 +89,6 @@ namespace LDE
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.GuidAttribute("05D5F904-3218-11D4-847A-0050DA346D7F")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute]
     public interface Fields
     {
         /// <summary>
@@ -107,7 +103,6 @@ namespace LDE
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.GuidAttribute("05D5F905-3218-11D4-847A-0050DA346D7F")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute]
     public interface Options
     {
         /// <summary>
@@ -123,7 +118,6 @@ namespace LDE
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.GuidAttribute("05D5F906-3218-11D4-847A-0050DA346D7F")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute]
     public interface Option
     {
         /// <summary>

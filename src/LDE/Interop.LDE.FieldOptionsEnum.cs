@@ -5,7 +5,6 @@ namespace LDE
     /// <summary>
     /// Specifies which options of a field to return.
     /// </summary>
-    [System.Runtime.InteropServices.TypeIdentifierAttribute("64495462-2BFB-11D4-847A-0050DA346D7F", "LDE.FieldOptionsEnum")]
     public enum FieldOptionsEnum
     {        
         /// <summary>

@@ -9,7 +9,6 @@ namespace LDE
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.GuidAttribute("05D5F969-3218-11D4-847A-0050DA346D7F")]
-    [System.Runtime.InteropServices.TypeIdentifierAttribute]
     public interface IField
     {
         /// <summary>

@@ -5,7 +5,6 @@ namespace LDE
     /// <summary>
     /// Specifies how to look up a value.
     /// </summary>
-    [System.Runtime.InteropServices.TypeIdentifierAttribute("64495462-2BFB-11D4-847A-0050DA346D7F", "LDE.LookupOptionEnum")]
     public enum LookupOptionEnum
     {        
         /// <summary>

@@ -4,13 +4,11 @@ using System.Runtime.InteropServices;
 namespace Lime
 {
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("A7159EA2-7248-11D3-9325-444553540000")]
 	public interface Application : IApplication, IApplicationEvents_Event
 	{
 	}
 
-	[TypeIdentifier("908CAFD0-7640-11D3-9325-444553540000", "Lime.IApplicationEvents_Event")]
 	[ComVisible(false)]
 	public interface IApplicationEvents_Event
 	{
@@ -18,7 +16,6 @@ namespace Lime
 	}
 
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("A7159F10-7248-11D3-9325-444553540000")]
 	public interface INotifications
 	{
@@ -44,7 +41,6 @@ namespace Lime
 		void Remove([In, MarshalAs(UnmanagedType.Interface)] Notification Item);
 	}
 
-	[TypeIdentifier("908CAFD0-7640-11D3-9325-444553540000", "Lime.INotificationsEvents_Event")]
 	[ComVisible(false)]
 	public interface INotificationsEvents_Event
 	{
@@ -52,14 +48,12 @@ namespace Lime
 	}
 
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("A7159F11-7248-11D3-9325-444553540000")]
 	public interface Notifications : INotifications, INotificationsEvents_Event
 	{
 	}
 
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("A7159F12-7248-11D3-9325-444553540000")]
 	public interface Notification
 	{
@@ -72,7 +66,6 @@ namespace Lime
 		}
 	}
 
-	[TypeIdentifier("908CAFD0-7640-11D3-9325-444553540000", "Lime.IMenuItemEvents_Event")]
 	[ComVisible(false)]
 	public interface IMenuItemEvents_Event
 	{
@@ -80,14 +73,12 @@ namespace Lime
 	}
 
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("A7159F13-7248-11D3-9325-444553540000")]
 	public interface MenuItem : IMenuItemEvents_Event
 	{
 	}
 
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("A7159F14-7248-11D3-9325-444553540000")]
 	public interface IStatsProvider
 	{
@@ -95,7 +86,6 @@ namespace Lime
 		void SendStatEvent([In, MarshalAs(UnmanagedType.BStr)] string Event);
 	}
 
-	[TypeIdentifier("908CAFD0-7640-11D3-9325-444553540000", "Lime.MsgBoxTypeEnum")]
 	public enum MsgBoxTypeEnum
 	{
 		lkMsgBoxTypeInformation = 64

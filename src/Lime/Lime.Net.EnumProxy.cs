@@ -5,7 +5,6 @@ namespace Lime
     /// <summary>
     /// Specifies the icon type to use for messages in the <see cref="Notifications"/> collection.
     /// </summary>
-    [System.Runtime.InteropServices.TypeIdentifierAttribute("908CAFD0-7640-11D3-9325-444553540000", "Lime.NotificationIconEnum")]
     public enum NotificationIconEnum
     {        
         /// <summary>

@@ -5,7 +5,6 @@ namespace Lime
     /// <summary>
     /// Specifies how to quit CRM
     /// </summary>
-    [System.Runtime.InteropServices.TypeIdentifierAttribute("908CAFD0-7640-11D3-9325-444553540000", "Lime.QuitEnum")]
     public enum QuitEnum
     {        
         /// <summary>

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 namespace Lime
 {
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("A7159EA3-7248-11D3-9325-444553540000")]
 	public interface IApplication
 	{

@@ -6,7 +6,6 @@ namespace Nordalix.Logger
 	/// The host's factory of log writers.
 	/// </summary>
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("B2F1C3A0-5E2D-4C7B-9A51-2C0F3D8E6A10")]
 	public interface ILoggerFactory
 	{
@@ -16,7 +15,6 @@ namespace Nordalix.Logger
 	}
 
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("B2F1C3A1-5E2D-4C7B-9A51-2C0F3D8E6A10")]
 	public interface LoggerFactory : ILoggerFactory
 	{
@@ -26,7 +24,6 @@ namespace Nordalix.Logger
 	/// A log writer of the host.
 	/// </summary>
 	[ComImport]
-	[TypeIdentifier]
 	[Guid("B2F1C3A2-5E2D-4C7B-9A51-2C0F3D8E6A10")]
 	public interface ILogger
 	{
