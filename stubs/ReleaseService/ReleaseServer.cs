@@ -23,6 +23,7 @@ namespace ReleaseService
         private readonly string _folder;
         private readonly HttpListener _listener = new HttpListener();
         private readonly Thread _thread;
+        private volatile bool _stopped;
 
         public ReleaseServer(string folder, int port)
         {
@@ -38,23 +39,20 @@ namespace ReleaseService
 
         public void Dispose()
         {
+            _stopped = true;
             _listener.Close();
         }
 
         private void Serve()
         {
-            while (_listener.IsListening)
+            while (!_stopped)
             {
                 HttpListenerContext context;
                 try
                 {
                     context = _listener.GetContext();
                 }
-                catch (Exception) when (!_listener.IsListening)
-                {
-                    return;
-                }
-                catch (HttpListenerException)
+                catch (Exception)
                 {
                     continue;
                 }
