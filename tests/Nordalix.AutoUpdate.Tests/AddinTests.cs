@@ -207,13 +207,13 @@ namespace Nordalix.AutoUpdate.Tests
         }
 
         [Theory]
-        [InlineData(100, "Not offering version 2.1.3.0")]
-        [InlineData(null, "Not offering version 2.1.3.0: the signature is not trusted (WinVerifyTrust 0x800B0100)")]
-        public void ASetupSignedLongAgoOrNotAtAllIsNotOffered(int? signedDaysAgo, string logged)
+        [InlineData(100)]
+        [InlineData(null)]
+        public void ASetupSignedLongAgoOrNotAtAllIsNotOffered(int? signedDaysAgo)
         {
             Release("2.1.3.0", signedDaysAgo: signedDaysAgo);
             var application = Connect();
-            Until(logged);
+            Until("Update 2.1.3.0 is no longer offered, removing its notification.");
             Assert.DoesNotContain(application.HostNotifications.Items, n => n.Text.Contains("ready to install"));
         }
 
