@@ -15,7 +15,6 @@ for file in $(grep -o '"setup-[^"]*"' stubs/run/releases.json | tr -d '"'); do
     -in "$out/UpdateLauncher.exe" -out "stubs/run/$file" > /dev/null
 done
 cp "$out/UpdateLauncher.exe" stubs/run/launcher/
-export PATH="$PWD/stubs/bin:$PATH"
 export WINTRUST_STUB_CAFILE="$PWD/stubs/pki/ca.pem"
 export MSI_STUB_INSTALL_DIR="$PWD/stubs/run/launcher"
 mono "$out/ReleaseService.exe" stubs/run 8787 &
