@@ -51,7 +51,7 @@ namespace Nordalix.AutoUpdate.Tests
             Directory.Delete(_folder, true);
         }
 
-        private void Release(string version, bool hidden = false, int? signedDaysAgo = 0, string product = "limecrm-desktop")
+        private void Release(string version, bool hidden = false, int? signedDaysAgo = 0, string product = "limecrm-desktop", bool timestamped = true)
         {
             var file = $"setup-{version}.exe";
             var pki = Path.GetDirectoryName(Environment.GetEnvironmentVariable("WINTRUST_STUB_CAFILE"));
@@ -63,8 +63,9 @@ namespace Nordalix.AutoUpdate.Tests
             {
                 File.Delete(Path.Combine(_folder, file));
                 var time = DateTimeOffset.UtcNow.AddDays(-signedDaysAgo.Value).ToUnixTimeSeconds();
+                var timestamp = timestamped ? $"-TSA-certs {pki}/tsa.pem -TSA-key {pki}/tsa.key -TSA-time {time} " : "";
                 var sign = Process.Start(new ProcessStartInfo("osslsigncode",
-                    $"sign -certs {pki}/signer.pem -key {pki}/signer.key -TSA-certs {pki}/tsa.pem -TSA-key {pki}/tsa.key -TSA-time {time} " +
+                    $"sign -certs {pki}/signer.pem -key {pki}/signer.key {timestamp}" +
                     $"-in {Path.Combine(Root, "UpdateLauncher.exe")} -out {Path.Combine(_folder, file)}") { UseShellExecute = false, RedirectStandardOutput = true });
                 sign.StandardOutput.ReadToEnd();
                 sign.WaitForExit();
@@ -107,7 +108,12 @@ namespace Nordalix.AutoUpdate.Tests
             var deadline = DateTime.UtcNow.AddSeconds(30);
             while (!_application.JournalHas(text))
             {
-                Assert.True(DateTime.UtcNow < deadline, $"Not seen within 30 s: {text}\n{string.Join("\n", _application.Journal)}");
+                lock (_application.Journal)
+                {
+                    Assert.True(DateTime.UtcNow < deadline, $"Not seen within 30 s: {text}\n{string.Join("\n", _application.Journal)}");
+                }
+
+
                 Thread.Sleep(100);
             }
         }
@@ -206,12 +212,27 @@ namespace Nordalix.AutoUpdate.Tests
             Assert.Contains("LaunchLime=0", File.ReadAllText(log));
         }
 
-        [Theory]
-        [InlineData(100)]
-        [InlineData(null)]
-        public void ASetupSignedLongAgoOrNotAtAllIsNotOffered(int? signedDaysAgo)
+        [Fact]
+        public void AFailedDownloadOffersTheEarlierReadyUpdateAgain()
         {
-            Release("2.1.3.0", signedDaysAgo: signedDaysAgo);
+            Release("2.1.3.0");
+            var application = Connect();
+            Until("Lime CRM 2.1.3.0 is ready to install");
+            Release("2.1.4.0");
+            File.Delete(Path.Combine(_folder, "setup-2.1.4.0.exe"));
+            application.MenuItem.PerformClick();
+            Until("BackgroundUpdateHandler: Download failed");
+            Until("Offering the downloaded version 2.1.3.0 again.");
+            Assert.Contains(application.HostNotifications.Items, n => n.Text.Contains("2.1.3.0 is ready to install"));
+        }
+
+        [Theory]
+        [InlineData(100, true)]
+        [InlineData(null, true)]
+        [InlineData(0, false)]
+        public void ASetupSignedLongAgoUntimestampedOrNotAtAllIsNotOffered(int? signedDaysAgo, bool timestamped)
+        {
+            Release("2.1.3.0", signedDaysAgo: signedDaysAgo, timestamped: timestamped);
             var application = Connect();
             Until("Update 2.1.3.0 is no longer offered, removing its notification.");
             Assert.DoesNotContain(application.HostNotifications.Items, n => n.Text.Contains("ready to install"));
