@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Extensibility;
+using Lime;
 using LimeHost;
 using Newtonsoft.Json.Linq;
 using Nordalix.AutoUpdate.ReleaseInfo;
@@ -157,19 +158,22 @@ namespace Nordalix.AutoUpdate.Tests
             Until("[message box] There is no update available.");
         }
 
-        [Fact]
-        public void DownloadsChecksAndNotifiesThenDropsAWithdrawnUpdate()
+        [Theory]
+        [InlineData("2.1.15.0", "2.1.16.0", NotificationIconEnum.lkNotificationIconInformation)]
+        [InlineData("2.1.0.0", "2.1.11.0", NotificationIconEnum.lkNotificationIconWarning)]
+        public void DownloadsChecksAndNotifiesThenDropsAWithdrawnUpdate(string installed, string offered, NotificationIconEnum icon)
         {
-            Release("2.1.3.0");
-            var application = Connect();
-            Until("[notification +] lkNotificationIconInformation: Downloading Lime CRM 2.1.3.0...");
-            Until("ready to install (you have 2.1.0.0)");
-            Until("Stat event: update_downloaded_notification;autoupdate;product=limecrm-desktop;installed=2.1.0.0;version=2.1.3.0;channel=mature");
+            Release(offered);
+            var application = Connect("Version=" + installed);
+            Until($"[notification +] lkNotificationIconInformation: Downloading Lime CRM {offered}...");
+            Until($"ready to install (you have {installed})");
+            Until($"Stat event: update_downloaded_notification;autoupdate;product=limecrm-desktop;installed={installed};version={offered};channel=mature");
+            Assert.Equal(icon, Assert.Single(application.HostNotifications.Items).Icon);
 
-            Release("2.1.3.0", hidden: true);
+            Release(offered, hidden: true);
             application.MenuItem.PerformClick();
-            Until("[notification -] Lime CRM 2.1.3.0 is ready to install");
-            Assert.DoesNotContain(application.HostNotifications.Items, n => n.Text.Contains("ready to install"));
+            Until($"[notification -] Lime CRM {offered} is ready to install");
+            Assert.Empty(application.HostNotifications.Items);
         }
 
         [Fact]
@@ -224,6 +228,21 @@ namespace Nordalix.AutoUpdate.Tests
             Until("BackgroundUpdateHandler: Download failed");
             Until("Offering the downloaded version 2.1.3.0 again.");
             Assert.Contains(application.HostNotifications.Items, n => n.Text.Contains("2.1.3.0 is ready to install"));
+        }
+
+        [Fact]
+        public void AFailedCheckForUpdatesKeepsTheReadyUpdate()
+        {
+            Release("2.1.3.0");
+            var application = Connect();
+            Until("Lime CRM 2.1.3.0 is ready to install");
+            _server.Dispose();
+            application.MenuItem.PerformClick();
+            Until("Waiting for 0."); // the back-off after a failed check: under an hour
+            Assert.False(application.JournalHas("There is no update available."));
+            Assert.Contains(application.HostNotifications.Items, n => n.Text.Contains("2.1.3.0 is ready to install"));
+            Assert.True(application.HostNotifications.ClickLink("upgrade"));
+            Until("could not be confirmed");
         }
 
         [Theory]

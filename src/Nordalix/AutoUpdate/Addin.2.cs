@@ -49,7 +49,7 @@ namespace Nordalix.AutoUpdate
             var infoVersion = info.Version.ToString();
             var message = _translator?.GetString("AutoUpdate.NotificationMessage").Replace("%1", infoVersion).Replace("%2", _appVersion);
             var icon = NotificationIconEnum.lkNotificationIconInformation;
-            if (new Version (new Version (_appVersion).Major, new Version (_appVersion).Minor, new Version (_appVersion).Revision + 10) < info.Version)
+            if (new Version (new Version (_appVersion).Major, new Version (_appVersion).Minor, new Version (_appVersion).Build + 10) < info.Version)
             {
                 icon = NotificationIconEnum.lkNotificationIconWarning;
 			}
@@ -65,6 +65,7 @@ namespace Nordalix.AutoUpdate
 
         private void AddOwnNotification(NotificationIconEnum icon, string text)
         {
+            RemoveOwnNotification();
             _ownNotificationText = text;
             _notifications?.Add(icon, text);
         }

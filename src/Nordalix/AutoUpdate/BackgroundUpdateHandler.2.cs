@@ -561,7 +561,7 @@ namespace Nordalix.AutoUpdate
 						failedCheckCount = 0;
 					}
 				}
-				else if (forced)
+				else if (forced && checkSucceeded)
 				{
 					AvailableUpdate = null;
 					OnUpdateAvailable();
