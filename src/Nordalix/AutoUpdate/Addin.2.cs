@@ -166,7 +166,10 @@ namespace Nordalix.AutoUpdate
                         break;
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _log?.Error("Failed to handle the link {0}.", id, ex);
+            }
         }
 
         private int ShowMessageBox(string text, string caption, int type)

@@ -43,7 +43,7 @@ namespace Nordalix.AutoUpdate
 		private readonly Version _currentVersion;
 		private readonly Version _maxVersion;
 		private readonly Func<DateTime> _utcNow;
-		private readonly CancellationTokenSource _cancellationSource;
+		private CancellationTokenSource _cancellationSource;
 		private readonly TimeSpan _downloadDelayWhenStarted;
 
 		private Thread _backgroundThread;
@@ -115,6 +115,11 @@ namespace Nordalix.AutoUpdate
 			if (_backgroundThread != null)
 			{
 				throw new InvalidOperationException("Already started.");
+			}
+
+			if (_cancellationSource.IsCancellationRequested)
+			{
+				_cancellationSource = new CancellationTokenSource();
 			}
 
 			_backgroundThread = new Thread(BackgroundThreadStart)
@@ -383,9 +388,12 @@ namespace Nordalix.AutoUpdate
 		private void Refuse(Update update)
 		{
 			Remember(update.Release.Version);
-			if (ReferenceEquals(AvailableUpdate, update))
+			lock (_sync)
 			{
-				AvailableUpdate = null;
+				if (ReferenceEquals(_availableUpdate, update))
+				{
+					_availableUpdate = null;
+				}
 			}
 		}
 
@@ -490,6 +498,8 @@ namespace Nordalix.AutoUpdate
 			do
 			{
 				var forced = _forceUpdateCheck.WaitOne(0);
+				_forceUpdateCheck.Reset();
+				_checkNow.Reset();
 				ApiLatestVersion recommendation = null;
 				var checkSucceeded = false;
 
@@ -568,8 +578,6 @@ namespace Nordalix.AutoUpdate
 				}
 
 				Log?.Debug("BackgroundUpdateHandler: Waiting for {0} hours.", nextCheckDelay.TotalHours);
-				_forceUpdateCheck.Reset();
-				_checkNow.Reset();
 			}
 			while (!_cancellationSource.IsCancellationRequested &&
 				WaitHandle.WaitAny(handles, nextCheckDelay) != 0);

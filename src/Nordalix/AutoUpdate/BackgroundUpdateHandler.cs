@@ -19,7 +19,7 @@ namespace Nordalix.AutoUpdate
         private readonly string _channel;
         private readonly Version _currentVersion;
         private readonly Version _maxVersion;
-        private readonly CancellationTokenSource _cancellationSource;
+        private CancellationTokenSource _cancellationSource;
 
         private readonly TimeSpan _downloadDelayWhenStarted;
         private Thread _backgroundThread;
@@ -71,6 +71,11 @@ namespace Nordalix.AutoUpdate
             if (_backgroundThread != null)
             {
                 throw new InvalidOperationException("Already started.");
+            }
+
+            if (_cancellationSource.IsCancellationRequested)
+            {
+                _cancellationSource = new CancellationTokenSource();
             }
 
             _backgroundThread = new Thread(BackgroundThreadStart);
@@ -169,7 +174,7 @@ namespace Nordalix.AutoUpdate
 
                 if (recommendation != null)
                 {
-                    if (DownloadUpdate(recommendation) == false)
+                    if (DownloadUpdate(recommendation) == false && p.CancellationToken.IsCancellationRequested)
                     {
                         // We were asked to cancel.
                         break;

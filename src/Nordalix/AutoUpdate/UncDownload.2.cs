@@ -30,6 +30,7 @@ namespace Nordalix.AutoUpdate
 			{
 				Log.Info("File exists and is larger than reported by server, deleting.");
 				File.Delete(path);
+				GetContentWithResumeSupport(url, path);
 			}
 			else if (partial < full)
 			{
@@ -48,12 +49,13 @@ namespace Nordalix.AutoUpdate
 			{
 				// Resume by checking if we already have the file cached locally
 				var partial = dest.Length;
+				var buffer = new byte[4096];
 				dest.Seek(0, SeekOrigin.End);
 				source.Seek(partial, SeekOrigin.Begin);
 
 				while (source.Position < source.Length)
 				{
-					source.CopyTo(dest, (int)Math.Min(source.Length - source.Position, 4096));
+					dest.Write(buffer, 0, source.Read(buffer, 0, buffer.Length));
 					if (_cancellationToken.IsCancellationRequested)
 					{
 						return;

@@ -27,7 +27,7 @@ namespace Nordalix.AutoUpdate
             {
                 Log.Info("File exists and is larger than reported by server, deleting.");
                 File.Delete(path);
-                return;
+                downloadedSize = 0;
             }
 
             if (downloadedSize < serverFileSize)
@@ -45,13 +45,14 @@ namespace Nordalix.AutoUpdate
             using (var dest = File.OpenWrite(destPath))
             {
                 var destStart = dest.Length;
+                var buffer = new byte[4 * 1024];
 
                 dest.Seek(0, SeekOrigin.End);
                 source.Seek(destStart, SeekOrigin.Begin);
 
                 while (source.Position < source.Length)
                 {
-                    source.CopyTo(dest, (int)Math.Min(source.Length - source.Position, 4 * 1024));
+                    dest.Write(buffer, 0, source.Read(buffer, 0, buffer.Length));
                     if (_cancellationToken.IsCancellationRequested)
                     {
                         return;

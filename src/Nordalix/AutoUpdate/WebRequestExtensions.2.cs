@@ -58,7 +58,8 @@ namespace Nordalix.AutoUpdate {
                         }
                     };
 
-                    ThreadPool.RegisterWaitForSingleObject(token.WaitHandle, cancellationCallback, null, -1, true);
+                    var registration = ThreadPool.RegisterWaitForSingleObject(token.WaitHandle, cancellationCallback, null, -1, true);
+                    completionSource.Task.ContinueWith(task => registration.Unregister(null));
                 }
             }
 

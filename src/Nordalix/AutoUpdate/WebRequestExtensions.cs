@@ -94,13 +94,14 @@ namespace Nordalix.AutoUpdate
 							request.Abort();
 					});
 
-					// Only register once
-					ThreadPool.RegisterWaitForSingleObject(
+					// Only register once, and let go when the request is done
+					var registration = ThreadPool.RegisterWaitForSingleObject(
 						token.WaitHandle,
 						cancelCallback,
 						null,
 						Timeout.Infinite,
 						true);
+					completionSource.Task.ContinueWith(task => registration.Unregister(null));
 				}
 			}
 

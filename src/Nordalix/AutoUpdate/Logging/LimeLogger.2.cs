@@ -17,7 +17,7 @@ namespace Nordalix.AutoUpdate.Logging {
 
         private void AddToLog(LDE.LogTypeEnum type, string message, object[] values) {
             try {
-                var e = System.Linq.Enumerable.SingleOrDefault(values, n => n is System.Exception);
+                var e = System.Linq.Enumerable.FirstOrDefault(values, n => n is System.Exception);
                 if(e == null)
                     _log.Add(type, _name, string.Format(message, values));
                 else

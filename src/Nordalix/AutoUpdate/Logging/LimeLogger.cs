@@ -27,7 +27,7 @@ namespace Nordalix.AutoUpdate.Logging
 		{
 			try
 			{
-				var exception = values.SingleOrDefault(p => p is Exception);
+				var exception = values.FirstOrDefault(p => p is Exception);
 				if (exception == null)
 					_log.Add(type, _name, string.Format(message, values));
 				else

@@ -25,7 +25,7 @@ namespace Nordalix.AutoUpdate.Logging {
             try {
                 _statsProvider.SendStatEvent(Event);
             } catch {
-                _log.Warn($"Failed to send event to StatsProvider: \n {Event}");
+                _log.Warn("Failed to send event to StatsProvider: \n {0}", Event);
             }
         }
     }

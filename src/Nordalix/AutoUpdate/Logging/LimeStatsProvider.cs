@@ -26,7 +26,7 @@ namespace Nordalix.AutoUpdate.Logging
 			}
 			catch
 			{
-				_log.Warn("Failed to send event to StatsProvider: \n " + Event);
+				_log.Warn("Failed to send event to StatsProvider: \n {0}", Event);
 			}
 		}
 	}
