@@ -182,7 +182,7 @@ namespace Nordalix.AutoUpdate
             }
             if ((type & MB_ICONMASK) != MB_ICONQUESTION && !message.EndsWith("?") && !string.IsNullOrEmpty(caption))
                 message = caption + "\r\n\r\n" + message;
-            return ((IApplication)_application).MessageBox(message, type, "", "", "", "", "");
+            return _application.MessageBox(message, type, "", "", "", "", "");
         }
 
         /// <summary>
@@ -221,7 +221,7 @@ namespace Nordalix.AutoUpdate
             var text = _translator?.GetString(key);
             if (string.IsNullOrEmpty(text) || text == key)
                 text = fallback;
-            (_application as IApplication)?.MessageBox(text.Replace("%1", recommended?.ToString() ?? ""), (int)MsgBoxTypeEnum.lkMsgBoxTypeInformation, "", "", "", "", "");
+            _application?.MessageBox(text.Replace("%1", recommended?.ToString() ?? ""), (int)MsgBoxTypeEnum.lkMsgBoxTypeInformation, "", "", "", "", "");
         }
 
         private bool LaunchIfConfirmed(Update update)
@@ -244,7 +244,7 @@ namespace Nordalix.AutoUpdate
                     return;
                 _updating = update;
                 _updating.Restart = true;
-                ((IApplication)_application).Quit(QuitEnum.lkQuitNoConfirmationPrompt);
+                _application.Quit(QuitEnum.lkQuitNoConfirmationPrompt);
             }
         }
 
@@ -315,6 +315,7 @@ namespace Nordalix.AutoUpdate
 
         private void NagTimerCallback(object obj)
         {
+            // Only re-announces a download that is really there.
             var update = _updateHandler?.AvailableUpdate;
             if (update?.ReadyForInstall == true)
                 ShowNotificationIfPossible(update.Release);
@@ -355,7 +356,7 @@ namespace Nordalix.AutoUpdate
             {
                 if (args?.Update == null)
                 {
-                    (addin._application as IApplication)?.MessageBox(addin._translator?.GetString("AutoUpdate.NoUpdateAvailable") ?? "There are no update available.", (int)MsgBoxTypeEnum.lkMsgBoxTypeInformation, "", "", "", "", "");
+                    addin._application?.MessageBox(addin._translator?.GetString("AutoUpdate.NoUpdateAvailable") ?? "There are no update available.", (int)MsgBoxTypeEnum.lkMsgBoxTypeInformation, "", "", "", "", "");
                     return;
                 }
                 if (!args.Update.ReadyForInstall)
@@ -368,13 +369,7 @@ namespace Nordalix.AutoUpdate
                 addin._haveUpdate = true;
                 // One reminder, not one per check.
                 if (addin._nagTimer == null)
-                    addin._nagTimer = new Timer((obj) =>
-                    {
-                        // Only re-announces a download that is really there.
-                        var update = addin._updateHandler?.AvailableUpdate;
-                        if (update?.ReadyForInstall == true)
-                            addin.ShowNotificationIfPossible(update.Release);
-                    }, null, (long)NagDelay.TotalMilliseconds, Timeout.Infinite);
+                    addin._nagTimer = new Timer(addin.NagTimerCallback, null, NagDelay, Timeout.InfiniteTimeSpan);
                 addin.ShowNotificationIfPossible(args.Update.Release);
 			}
 		}

@@ -653,7 +653,7 @@ namespace Nordalix.AutoUpdate
 
 				// download the setup
 				IDownload downloader = source.IsUnc
-					? (IDownload)new UncDownload()
+					? new UncDownload()
 					: new HttpDownload();
 				downloader.Download(source.ToString(), destination, _cancellationSource.Token);
 

@@ -21,7 +21,7 @@ namespace Nordalix.AutoUpdate.Logging {
                 if(e == null)
                     _log.Add(type, _name, string.Format(message, values));
                 else
-                    _log.Add(type, _name, $"{string.Format(message, values)}\n{e?.ToString()}");
+                    _log.Add(type, _name, $"{string.Format(message, values)}\n{e}");
             } catch(System.Runtime.InteropServices.InvalidComObjectException) {
                 // Not supposed to happen, but in case the unmanaged log reference is corrupt, let the caller continue doing their thang.
             }

@@ -11,7 +11,7 @@ namespace Nordalix.AutoUpdate.Logging {
         private SafeLimeLogger _safeLogger;
 
         public LimeLoggerFactory() {
-            _safeLogger = new SafeLimeLogger(((Nordalix.Logger.ILoggerFactory)Application.LoggerFactory).CreateLogger("General", "AutoUpdateAddin"));
+            _safeLogger = new SafeLimeLogger(Application.LoggerFactory.CreateLogger("General", "AutoUpdateAddin"));
         }
 
         /// <summary>
