@@ -99,17 +99,17 @@ namespace Nordalix.AutoUpdate
         /// </summary>
         private string GetChannelForActiveUser()
         {
-            var databaseName = _application?.Database?.ActiveServerName?.ToLowerInvariant() ?? "";
-            string databaseChannel;
-            if (databaseName.IndexOf('.') < 0 || databaseName == "127.0.0.1")
-                databaseChannel = "rc";
-            else if (databaseName.EndsWith(".cloud-crm.example"))
-                databaseChannel = "stable";
+            var serverName = _application?.Database?.ActiveServerName?.ToLowerInvariant() ?? "";
+            string serverChannel;
+            if (serverName.IndexOf('.') < 0 || serverName == "127.0.0.1")
+                serverChannel = "rc";
+            else if (serverName.EndsWith(".cloud-crm.example"))
+                serverChannel = "stable";
             else
-                databaseChannel = "mature";
+                serverChannel = "mature";
 
-            var overriden = Registry.GetValue(SettingsKey, "Channel", "") as string;
-            if (string.IsNullOrWhiteSpace (overriden))
+            var overridden = Registry.GetValue(SettingsKey, "Channel", "") as string;
+            if (string.IsNullOrWhiteSpace (overridden))
             {
                 try
                 {
@@ -121,7 +121,7 @@ namespace Nordalix.AutoUpdate
                         {
                             LDE.Option option = (LDE.Option)((LDE.IField)record["updatechannel"])[LDE.FieldOptionsEnum.lkFieldOptionsActive].Lookup(current, LDE.LookupOptionEnum.lkLookupOptionByValue);
                             if (option != null)
-                                overriden = option.Key;
+                                overridden = option.Key;
                         }
                     }
                 }
@@ -130,17 +130,17 @@ namespace Nordalix.AutoUpdate
                     // Failing to read the option must not stop the add-in
                     // from working.
                     _log?.Error("Failed to retrieve updatechannel from coworker card: " + ex.Message);
-                    overriden = null;
+                    overridden = null;
                 }
             }
 
-            if (string.IsNullOrWhiteSpace(overriden))
+            if (string.IsNullOrWhiteSpace(overridden))
             {
-                _log?.Info($"Update channel is '{databaseChannel}' as no registry or database overrides were found.");
-                return databaseChannel;
+                _log?.Info($"Update channel is '{serverChannel}' as no registry or database overrides were found.");
+                return serverChannel;
             }
-            _log?.Info($"Update channel is '{overriden}' as defined in the database.");
-            return overriden;
+            _log?.Info($"Update channel is '{overridden}' as defined in the database.");
+            return overridden;
         }
 
         private void OnLinkClicked(string url, string id)

@@ -43,7 +43,7 @@ namespace Nordalix.AutoUpdate
 
 		public static void LaunchUpdateApp(Update update)
 		{
-			var _log = LoggerFactory.Instance.GetLogger(nameof(UpdateLauncher));
+			var log = LoggerFactory.Instance.GetLogger(nameof(UpdateLauncher));
 
 			var launcherPath = GetExePath();
 			var processPath = Process.GetCurrentProcess().MainModule.FileName;
@@ -54,7 +54,7 @@ namespace Nordalix.AutoUpdate
 				" --elevate";
 			launcherArgs += " --wait=LimeDummy.exe";
 			
-			_log.Debug(
+			log.Debug(
 				"Starting update launcher, path = {0}, arguments = {1}.",
 				launcherPath,
 				launcherArgs);
@@ -69,7 +69,7 @@ namespace Nordalix.AutoUpdate
 			var process = Process.Start(launcher);
 			if (process.HasExited)
 			{
-				_log.Debug(
+				log.Debug(
 					"Update launcher process has already exited with code {0}.",
 					process.ExitCode);
 			}

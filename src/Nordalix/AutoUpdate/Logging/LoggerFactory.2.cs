@@ -21,7 +21,7 @@ namespace Nordalix.AutoUpdate.Logging {
 
         private LoggerFactory() {
             var interfaceType = typeof(ILoggerFactory);
-            var availableTypes = System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(_GetAsmTypes).Where(p => interfaceType.IsAssignableFrom(p) && !p.IsInterface && p.GetConstructor(new System.Type[] { }) != null).ToList();
+            var availableTypes = System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(GetAssemblyTypes).Where(p => interfaceType.IsAssignableFrom(p) && !p.IsInterface && p.GetConstructor(new System.Type[] { }) != null).ToList();
 
             if(availableTypes.Count > 1)
                 throw new System.InvalidOperationException("More than one type that implement " + typeof(ILoggerFactory).FullName + " found: " + string.Join(", ", availableTypes.Select(t => t.FullName)));
@@ -29,9 +29,9 @@ namespace Nordalix.AutoUpdate.Logging {
             if(availableTypes.Count == 1)
                 _factoryObject = System.Activator.CreateInstance(availableTypes[0], true) as ILoggerFactory;
         }
-        private static System.Collections.Generic.IEnumerable<System.Type> _GetAsmTypes(System.Reflection.Assembly asm) {
+        private static System.Collections.Generic.IEnumerable<System.Type> GetAssemblyTypes(System.Reflection.Assembly assembly) {
             try {
-                return asm.GetTypes();
+                return assembly.GetTypes();
             } catch(System.Reflection.ReflectionTypeLoadException) {
                 return System.Linq.Enumerable.Empty<System.Type>();
             }

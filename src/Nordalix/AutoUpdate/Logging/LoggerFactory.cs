@@ -18,7 +18,7 @@ namespace Nordalix.AutoUpdate.Logging
 			var loggerType = typeof(ILoggerFactory);
 			var validConstructorTypes = AppDomain.CurrentDomain
 				.GetAssemblies()
-				.SelectMany(_GetAsmTypes)
+				.SelectMany(GetAssemblyTypes)
 				.Where(p => loggerType.IsAssignableFrom(p) &&
 							!p.IsInterface &&
 							p.GetConstructor(new Type[] {}) != null)
@@ -37,11 +37,11 @@ namespace Nordalix.AutoUpdate.Logging
 			}
 		}
 
-		private static IEnumerable<Type> _GetAsmTypes(Assembly asm)
+		private static IEnumerable<Type> GetAssemblyTypes(Assembly assembly)
 		{
 			try
 			{
-				return asm.GetTypes();
+				return assembly.GetTypes();
 			}
 			catch (ReflectionTypeLoadException)
 			{
