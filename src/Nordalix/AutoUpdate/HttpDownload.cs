@@ -1,100 +1,99 @@
-using System;
-using System.IO;
-using System.Net;
-using System.Reflection;
-using System.Threading;
-using Nordalix.AutoUpdate.Exceptions;
-using Nordalix.AutoUpdate.Logging;
-
 namespace Nordalix.AutoUpdate
 {
-    public class HttpDownload : IDownload
-    {
-        private const int ReadWriteTimeout = 60000; // ms
-        private const int TimeOut = ReadWriteTimeout / 2;  // ms
-        private static readonly ILogger Log = LoggerFactory.Instance.GetLogger(MethodBase.GetCurrentMethod().DeclaringType?.FullName);
-        private static readonly int CopyBufferSize = 81920;
+	using System;
+	using System.IO;
+	using System.Net;
+	using System.Reflection;
+	using System.Threading;
+	using System.Threading.Tasks;
 
-        public string UserAgent { get; set; }
+	using Nordalix.AutoUpdate.Exceptions;
+	using Nordalix.AutoUpdate.Logging;
 
-        public void Download(string url, string path, CancellationToken cancellationToken)
-        {
-            Log.Debug("Download {0} to destination {1}.", url, path);
+	public class HttpDownload : IDownload
+	{
+		static readonly int CopyBufferSize = 81920;
 
-            if (File.Exists(path))
-            {
-                Log.Debug("File exists, assuming already downloaded.");
-                return;
-            }
+		private static readonly ILogger Log =
+			LoggerFactory.Instance.GetLogger(MethodBase.GetCurrentMethod().DeclaringType?.FullName);
 
-            GetContent(url, path, cancellationToken);
+		public string UserAgent { get; set; }
 
-            Log.Debug("Download Complete");
-        }
+		public void Download(string url, string path, CancellationToken cancellationToken)
+		{
+			Log.Debug("Download {0} to destination {1}.", url, path);
 
-        private WebRequest CreateRequest(string url, string method)
-        {
-            var request = WebRequest.Create(url);
-            request.Method = method;
-            request.Timeout = TimeOut;
+			// The file exists and we have no content length, just assume we already finished download ok.
+			if (File.Exists(path))
+			{
+				Log.Debug("File exists, assuming already downloaded.");
+				return;
+			}
 
-            var http = (HttpWebRequest) request;
-            http.ReadWriteTimeout = ReadWriteTimeout;
-            http.AllowAutoRedirect = true;
-            if (!string.IsNullOrEmpty(UserAgent))
-            {
-                http.UserAgent = UserAgent;
-            }
+			GetContent(url, path, cancellationToken);
 
-            return request;
-        }
+			Log.Debug("Download Complete");
+		}
 
-        // This downloads to a temporary file, and then moves the file to destination.
-        private string GetContent(string url, string path, CancellationToken token)
-        {
-            var tempFile = Path.Combine(Path.GetDirectoryName(path), Guid.NewGuid().ToString());
-            try
-            {
-                using (var destination = File.Create(tempFile))
-                {
-                    var request = CreateRequest(url, "GET");
-                    url = GetContent(request, destination, token);
-                }
+		private WebRequest CreateRequest(string url, string method)
+		{
+			var req = (HttpWebRequest)WebRequest.Create(url);
+			req.Method = method;
+			req.Timeout = 30 * 1000;
+			req.ReadWriteTimeout = 60 * 1000;
+			req.AllowAutoRedirect = true;
+			if (!string.IsNullOrEmpty(UserAgent))
+			{
+				req.UserAgent = UserAgent;
+			}
 
-                if (File.Exists(tempFile))
-                {
-                    File.Move(tempFile, path);
-                }
+			return req;
+		}
 
-                return url;
-            }
-            finally
-            {
-                if (File.Exists(tempFile))
-                {
-                    File.Delete(tempFile);
-                }
-            }
-        }
+		private string GetContent(string url, string path, CancellationToken token)
+		{
+			var tempPath = Path.Combine(Path.GetDirectoryName(path), Guid.NewGuid().ToString());
+			try
+			{
+				using (var destination = File.Create(tempPath))
+				{
+					url = GetContent(CreateRequest(url, "GET"), destination, token);
+				}
 
-        private string GetContent(WebRequest request, Stream destination, CancellationToken token)
-        {
-            var responseTask = request.GetResponseAsync(token);
-            responseTask.Wait(token);
-            using (var response = responseTask.Result)
-            {
-                var stream = response.GetResponseStream();
-                if (stream != null)
-                {
-                    stream.CopyToAsync(destination, CopyBufferSize, token).Wait(token);
-                }
-                else
-                {
-                    throw new DownloadException("No response stream returned.");
-                }
+				if (File.Exists(tempPath))
+				{
+					File.Move(tempPath, path);
+				}
 
-                return response.ResponseUri.AbsoluteUri;
-            }
-        }
-    }
+				return url;
+			}
+			finally
+			{
+				if (File.Exists(tempPath))
+				{
+					File.Delete(tempPath);
+				}
+			}
+		}
+
+		private string GetContent(WebRequest request, Stream destination, CancellationToken token)
+		{
+			string url;
+			Task<WebResponse> getResponseTask = request.GetResponseAsync(token);
+			getResponseTask.Wait(token);
+			using (WebResponse response = getResponseTask.Result)
+			{
+				Stream responseStream = response.GetResponseStream();
+				if (responseStream == null)
+				{
+					throw new DownloadException("No response stream returned.");
+				}
+
+				responseStream.CopyToAsync(destination, CopyBufferSize, token).Wait(token);
+				url = response.ResponseUri.AbsoluteUri;
+			}
+
+			return url;
+		}
+	}
 }

@@ -1,12 +1,13 @@
-using System.Threading;
-
 namespace Nordalix.AutoUpdate
 {
-    public class HttpDownloadState
-    {
-        public long ContentLength { get; set; }
-        public bool SupportsRanges { get; set; }
+	using System.Threading;
 
-        public CancellationToken CancellationToken { get; set; }
-    }
+	public class HttpDownloadState
+	{
+		public long ContentLength { get; set; }
+
+		public bool SupportsRanges { get; set; }
+
+		public CancellationToken CancellationToken { get; set; }
+	}
 }

@@ -1,66 +1,69 @@
-using System;
-using System.IO;
-using System.Reflection;
-using System.Threading;
-using Nordalix.AutoUpdate.Logging;
-
 namespace Nordalix.AutoUpdate
 {
-    public class UncDownload : IDownload
-    {
-        private static readonly ILogger Log = LoggerFactory.Instance.GetLogger(MethodBase.GetCurrentMethod().DeclaringType.FullName);
-        private CancellationToken _cancellationToken;
+	using System;
+	using System.IO;
+	using System.Reflection;
+	using System.Threading;
 
-        public void Download(string url, string path, CancellationToken cancellationToken)
-        {
-            Log.Debug("Download {0} to destination {1}.", url, path);
-            _cancellationToken = cancellationToken;
+	using Logging;
 
-            var downloadedSize = 0L;
-            if (File.Exists(path))
-            {
-                downloadedSize = new FileInfo(path).Length;
-            }
+	/// <summary>
+	/// An IDownload handler for downloading updates from a network share.
+	/// </summary>
+	public class UncDownload : IDownload
+	{
+		// This class can handle resuming of downloads, as opposed to WebClient / HttpDownload
+		private static readonly ILogger Log = LoggerFactory.Instance.GetLogger(MethodBase.GetCurrentMethod().DeclaringType.FullName);
 
-            var serverFileSize = new FileInfo(url).Length;
-            if (downloadedSize > serverFileSize)
-            {
-                Log.Info("File exists and is larger than reported by server, deleting.");
-                File.Delete(path);
-                downloadedSize = 0;
-            }
+		private CancellationToken _cancellationToken;
 
-            if (downloadedSize < serverFileSize)
-            {
-                GetContentWithResumeSupport(url, path);
-                return;
-            }
+		public void Download(string url, string path, CancellationToken cancellationToken)
+		{
+			Log.Debug("Download {0} to destination {1}.", url, path);
+			_cancellationToken = cancellationToken;
 
-            Log.Debug("File exists and is same size as reported by server, assuming already downloaded.");
-        }
+			// The file doesn't exist, assume we need to download
+			var partial = File.Exists(path) ? new FileInfo(path).Length : 0;
+			var full = new FileInfo(url).Length;
 
-        private void GetContentWithResumeSupport(string sourcePath, string destPath)
-        {
-            using (var source = File.OpenRead(sourcePath))
-            using (var dest = File.OpenWrite(destPath))
-            {
-                var destStart = dest.Length;
-                var buffer = new byte[4 * 1024];
+			if (partial > full)
+			{
+				Log.Info("File exists and is larger than reported by server, deleting.");
+				File.Delete(path);
+				GetContentWithResumeSupport(url, path);
+			}
+			else if (partial < full)
+			{
+				GetContentWithResumeSupport(url, path);
+			}
+			else
+			{
+				Log.Debug("File exists and is same size as reported by server, assuming already downloaded.");
+			}
+		}
 
-                dest.Seek(0, SeekOrigin.End);
-                source.Seek(destStart, SeekOrigin.Begin);
+		private void GetContentWithResumeSupport(string sourcePath, string destPath)
+		{
+			using (Stream source = File.OpenRead(sourcePath))
+			using (Stream dest = File.OpenWrite(destPath))
+			{
+				// Resume by checking if we already have the file cached locally
+				var partial = dest.Length;
+				var buffer = new byte[4096];
+				dest.Seek(0, SeekOrigin.End);
+				source.Seek(partial, SeekOrigin.Begin);
 
-                while (source.Position < source.Length)
-                {
-                    dest.Write(buffer, 0, source.Read(buffer, 0, buffer.Length));
-                    if (_cancellationToken.IsCancellationRequested)
-                    {
-                        return;
-                    }
-                }
-            }
+				while (source.Position < source.Length)
+				{
+					dest.Write(buffer, 0, source.Read(buffer, 0, buffer.Length));
+					if (_cancellationToken.IsCancellationRequested)
+					{
+						return;
+					}
+				}
+			}
 
-            Log.Debug("Download complete.");
-        }
-    }
+			Log.Debug("Download complete.");
+		}
+	}
 }

@@ -1,14 +1,14 @@
-using System;
-
 namespace Nordalix.AutoUpdate
 {
-    public class UpdateAvailableEventArgs : EventArgs
-    {
-        public Update Update { get; private set; }
+	using System;
 
-        public UpdateAvailableEventArgs(Update update)
-        {
-            this.Update = update;
-        }
-    }
+	public class UpdateAvailableEventArgs : EventArgs
+	{
+		public Update Update { get; private set; }
+
+		public UpdateAvailableEventArgs(Update update)
+		{
+			Update = update;
+		}
+	}
 }

@@ -3,109 +3,67 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Nordalix.AutoUpdate
-{
-	public static class WebRequestExtensions
-	{
-		// If cancellationToken is provided (not CancellationToken.None)
-		// the request will be aborted when calling Cancel on the 
-		// CancellationTokenSource belonging to the token.
-		public static Task<WebResponse> GetResponseAsync(
-			this WebRequest request,
-			CancellationToken token)
-		{
-			if (request == null)
-			{
-				throw new ArgumentNullException("request");
-			}
+namespace Nordalix.AutoUpdate {
 
-			var completionSource = new TaskCompletionSource<WebResponse>();
+    /// <summary>
+    /// Extensions for asynchronous web requests
+    /// </summary>
+    public static class WebRequestExtensions {
+        /// <summary>
+        /// Extension for doing asynchronous web requests using Tasks
+        /// </summary>
+        public static Task<WebResponse> GetResponseAsync(this WebRequest request, CancellationToken token) {
+            if (request == null) {
+                throw new System.ArgumentNullException("request");
+            }
 
-			// If timeout occurs, set this to true.
-			var isAborted = false;
+            bool timeout = false;
 
-			// The async callback which is called when a response is
-			// available or timeout occurs.
-			var responseReceivedCallback = new AsyncCallback(result =>
-			{
-				try
-				{
-					// If result is not complete,
-					// EndGetResponse will wait for completion
-					completionSource.TrySetResult(request.EndGetResponse(result));
-				}
-				catch (WebException ex)
-				{
-					if (isAborted)
-					{
-						completionSource.TrySetException(
-							new WebException(
-								"No response was received during the time-out period for a request.",
-								WebExceptionStatus.Timeout));
-					}
-					else if (token.IsCancellationRequested)
-					{
-						completionSource.TrySetCanceled();
-					}
-					else
-					{
-						completionSource.TrySetException(ex);
-					}
-				}
-				catch (Exception ex)
-				{
-					completionSource.TrySetException(ex);
-				}
-			});
+            var completionSource = new TaskCompletionSource<WebResponse>();
 
-			var result = request.BeginGetResponse(responseReceivedCallback, null);
+            AsyncCallback asyncCallback = delegate (IAsyncResult result) {
+                try {
+                    completionSource.TrySetResult(request.EndGetResponse(result));
+                } catch (WebException webEx) {
+                    if (timeout) {
+                        completionSource.TrySetException(new WebException("No response was received during the time-out period for a request.", WebExceptionStatus.Timeout));
+                    } else if (token.IsCancellationRequested) {
+                        completionSource.TrySetCanceled();
+                    } else {
+                        completionSource.TrySetException(webEx);
+                    }
+                } catch (System.Exception e) {
+                    completionSource.TrySetException(e);
+                }
+            };
 
-			if (!result.IsCompleted)
-			{
-				if (request.Timeout != Timeout.Infinite)
-				{
-					// The delegate will be invoked if a timeout occurs.
-					var timeoutCallback = new WaitOrTimerCallback((state, timedOut) =>
-					{
-						if (timedOut)
-						{
-							isAborted = true;
-							request.Abort();
-						}
-					});
+            var asyncResult = request.BeginGetResponse(asyncCallback, null);
 
-					// Register for a timeout on
-					// a thread pool thread.
-					ThreadPool.RegisterWaitForSingleObject(
-						result.AsyncWaitHandle,
-						timeoutCallback,
-						null,
-						request.Timeout,
-						true);
-				}
+            if (!asyncResult.IsCompleted) {
+                if (request.Timeout != -1) {
+                    WaitOrTimerCallback timeoutCallback = delegate (object state, bool isTimedOut) {
+                        if (isTimedOut) {
+                            timeout = true;
+                            request.Abort();
+                        }
+                    };
 
-				if (token != CancellationToken.None)
-				{
-					// The delegate will be invoked when the CancellationToken
-					// is cancelled.
-					var cancelCallback = new WaitOrTimerCallback((state, timedOut) =>
-					{
-						if (token.IsCancellationRequested)
-							request.Abort();
-					});
+                    ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle, timeoutCallback, null, request.Timeout, true);
+                }
 
-					// Only register once, and let go when the request is done
-					var registration = ThreadPool.RegisterWaitForSingleObject(
-						token.WaitHandle,
-						cancelCallback,
-						null,
-						Timeout.Infinite,
-						true);
-					completionSource.Task.ContinueWith(task => registration.Unregister(null));
-				}
-			}
+                if (token != CancellationToken.None) {
+                    WaitOrTimerCallback cancellationCallback = delegate (object state, bool isTimedOut) {
+                        if (token.IsCancellationRequested) {
+                            request.Abort();
+                        }
+                    };
 
-			return completionSource.Task;
-		}
-	}
+                    var registration = ThreadPool.RegisterWaitForSingleObject(token.WaitHandle, cancellationCallback, null, -1, true);
+                    completionSource.Task.ContinueWith(task => registration.Unregister(null));
+                }
+            }
+
+            return completionSource.Task;
+        }
+    }
 }

@@ -1,18 +1,25 @@
 using System.Runtime.InteropServices;
 
-namespace Nordalix.AutoUpdate
-{
-	public static class Windows
-	{
-		const int SM_SHUTTINGDOWN = 0x00002000;
+namespace Nordalix.AutoUpdate {
+    /// <summary>
+    /// GetSystemMetrics constant for shutdown check
+    /// </summary>
+    public static class Windows {
+        private const int SM_SHUTTINGDOWN = 0x2000;
 
-		[DllImport("user32.dll")]
-		static extern int GetSystemMetrics(int smIndex);
+        /// <summary>
+        /// PInvoke declaration to check for shutdown
+        /// </summary>
+        [DllImport("user32.dll")]
+        private static extern int GetSystemMetrics(int smIndex);
 
-
-		public static bool IsShuttingDown
-		{
-			get { return GetSystemMetrics(SM_SHUTTINGDOWN) != 0; }
-		}
-	}
+        /// <summary>
+        /// Return if operating system is in shuttingdown state
+        /// </summary>
+        public static bool IsShuttingDown {
+            get {
+                return GetSystemMetrics(SM_SHUTTINGDOWN) != 0;
+            }
+        }
+    }
 }

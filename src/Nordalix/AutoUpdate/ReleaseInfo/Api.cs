@@ -1,147 +1,200 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Web;
 using Nordalix.AutoUpdate.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Nordalix.AutoUpdate.ReleaseInfo
-{
-	public class ApiLatestVersion
-	{
-		/// Download Path (Url)
-		public string Path => AdditionalData["_links"].SelectToken("file.href").Value<string>();
+namespace Nordalix.AutoUpdate.ReleaseInfo {
+    /// <summary>
+    /// Access the release information APIs.
+    /// </summary>
+    public class Api {
+        private readonly Uri _baseUrl;
+        private readonly TimeSpan? _timeout;
 
-		/// Version
-		[JsonProperty("version")]
-		public Version Version { get; set; }
+        private static readonly ILogger Log = LoggerFactory.Instance.GetLogger(typeof(Api).FullName);
 
-		[JsonExtensionData]
-		public IDictionary<string, JToken> AdditionalData { get; set; }
-	}
+        /// <summary>
+        /// Initializes a new instance of the <see cref="Api"/> class.
+        /// </summary>
+        public Api(string apiUrl, TimeSpan? timeout = null) {
+            _baseUrl = new Uri(apiUrl);
+            _timeout = timeout;
+        }
 
-	public class Api
-	{
-		#region Field Declarations
+        /// <summary>
+        /// Creates a new searchrequest. Sets required headers according to GETRelease api.
+        /// </summary>
+        /// <returns>Return webrequest.</returns>
+        private HttpWebRequest CreateSearchRequest(Uri uri) {
+            var request = (HttpWebRequest)WebRequest.Create(uri);
+            request.Accept = "application/json";
+            request.AllowAutoRedirect = true;
+            if (_timeout.HasValue) {
+                // request.Timeout is in ms, _timeout is a TimeSpan
+                request.Timeout = (int)_timeout.Value.TotalMilliseconds;
+                request.ReadWriteTimeout = (int)_timeout.Value.TotalMilliseconds;
+            }
+            return request;
+        }
 
-		private readonly Uri _baseUrl;
-		private static readonly ILogger Log = LoggerFactory.Instance.GetLogger(typeof(Api).FullName);
+        /// <summary>
+        /// Forms a GET request url for API GETRelease calls.
+        /// </summary>
+        /// <returns>Return a GET request url.</returns>
+        private Uri BuildUri(string channel, string product, Version currentVersion, string version = "") {
+            string[] tags = {
+                channel,
+                $"{channel}-{currentVersion.Major}",
+                $"{channel}-{currentVersion.Major}-{currentVersion.Minor}"
+            };
 
-		#endregion
+            version = (version ?? "").Trim();
+            if (version != "") {
+                version += "/";
+            }
 
-		#region Constructors
+            return new Uri(_baseUrl,
+                           $"api/v1/builds/{System.Web.HttpUtility.UrlEncode(product)}/versions/{version}" +
+                           $"?currentVersion={System.Web.HttpUtility.UrlEncode(currentVersion.ToString())}" +
+                           string.Join("", tags.Select(item => "&tag=" + System.Web.HttpUtility.UrlEncode(item))));
+        }
 
-		public Api(string apiUrl)
-		{
-			_baseUrl = new Uri(apiUrl);
-		}
+        /// <summary>
+        /// Gets available versions on server, using the <code>/versions/</code> API call.
+        /// </summary>
+        /// <returns>A list of versions available for download.</returns>
+        /// <remarks>The sequence is unsorted.</remarks>
+        private Version[] GetAvailableVersions(string channel, string product, Version currentVersion) {
+            var uri = BuildUri(channel, product, currentVersion);
 
-		#endregion
+            using (WebResponse response = CreateSearchRequest(uri).GetResponse())
+            using (Stream stream = response.GetResponseStream())
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+            using (JsonTextReader jsonReader = new JsonTextReader(reader)) {
+                JToken root = JToken.ReadFrom(jsonReader);
+                return root["versions_list"]
+                    .Select(info => new Version((string)info["version"]))
+                    .ToArray();
+            }
+        }
 
-		#region Methods
+        private static bool SameVersion(Version a, Version b) {
+            return (a.Major == b.Major && a.Minor == b.Minor
+                && Math.Max(a.Build, 0) == Math.Max(b.Build, 0)
+                && Math.Max(a.Revision, 0) == Math.Max(b.Revision, 0));
+        }
 
-		private Uri BuildUri(string channel, string product, Version currentVersion, string version = "")
-		{
-			var filter = new[] {
-				channel,
-				$"{channel}-{currentVersion.Major}",
-				$"{channel}-{currentVersion.Major}-{currentVersion.Minor}"
-			};
+        /// <summary>
+        /// Return true if the given version is still in the channel's list of versions, otherwise false.
+        /// Throws on network error.
+        /// </summary>
+        public bool StillPublished(string channel, string product, Version currentVersion, Version version) {
+            try {
+                return GetAvailableVersions(channel, product, currentVersion).Any(available => SameVersion(available, version));
+            } catch (WebException ex) when (ex.Response is HttpWebResponse httpResponse && httpResponse.StatusCode == HttpStatusCode.NotFound) {
+                httpResponse.Dispose();
+                return false;
+            }
+        }
 
-			version = (version ?? "").Trim();
-			if (version != "")
-				version += "/";
+        /// <summary>
+        /// Return true if the given full version is still visible, otherwise false.
+        /// Hidden releases are not available for autoupdate. Throws on network error.
+        /// </summary>
+        public bool StillHeld(string channel, string product, Version currentVersion, Version version) {
+            var request = (HttpWebRequest)WebRequest.Create(BuildUri(channel, product, currentVersion, version.ToString()));
+            request.Accept = "application/json";
+            request.AllowAutoRedirect = true;
+            request.Timeout = 15 * 1000;  // in ms
+            request.ReadWriteTimeout = 15 * 1000;
 
-			return new Uri(_baseUrl, $"api/v1/builds/{HttpUtility.UrlEncode(product)}/versions/{version}?currentVersion={HttpUtility.UrlEncode(currentVersion.ToString())}" + string.Join("", filter.Select(item => $"&tag={HttpUtility.UrlEncode(item)}")));
-		}
+            try {
+                using (WebResponse response = request.GetResponse())
+                using (Stream stream = response.GetResponseStream())
+                using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+                using (JsonTextReader jsonReader = new JsonTextReader(reader)) {
+                    var content = JToken.ReadFrom(jsonReader) as JObject;
+                    if(content == null) {
+                        throw new InvalidDataException($"The answer from {request.RequestUri} is not a JSON object.");
+                    }
+                    var hiddenData = (content["hidden"] as JValue)?.Value;
+                    bool hidden = hiddenData is bool ? (bool)hiddenData : true;
+                    return !hidden;
+                }
+            } catch (WebException ex) when (ex.Response is HttpWebResponse httpResponse && httpResponse.StatusCode == HttpStatusCode.NotFound) {
+                httpResponse.Dispose();
+                return false;
+            } catch (WebException ex) {
+                ex.Response?.Dispose();
+                throw;
+            }
+        }
 
-		private Version[] GetAvailableVersions(string channel, string product, Version currentVersion)
-		{
-			var request = (HttpWebRequest)WebRequest.Create(BuildUri(channel, product, currentVersion));
-			request.Accept = "application/json";
-			request.AllowAutoRedirect = true;
+        /// <summary>
+        /// Sends a GET request for release versioning.
+        /// </summary>
+        /// <returns>Return JSON object containing version information on latest build.</returns>
+        public ApiLatestVersion GetRecommendedUpdate(string channel, string product, Version currentVersion,
+                                                     Version maxVersion) {
+            try {
+                Version highestVersion = maxVersion == null ? null :
+                    GetAvailableVersions(channel, product, currentVersion).Where(v => v >= currentVersion && v <= maxVersion).Max();
+                bool selectedOutsideList = maxVersion != null && highestVersion == null;
+                string selectedVersion = maxVersion == null ? "latest" : (highestVersion ?? maxVersion)?.ToString();
 
-			using (var response = request.GetResponse())
-			{
-				using (var stream = response.GetResponseStream())
-				using (var reader = new StreamReader(stream, Encoding.UTF8))
-				using (var jsonStream = new JsonTextReader(reader))
-				{
-					var json = JToken.ReadFrom(jsonStream);
-					return json["versions_list"].Select(info => new Version((string)info["version"])).ToArray();
-				}
-			}
-		}
+                if (string.IsNullOrWhiteSpace(selectedVersion)) {
+                    Log.Debug("No updates available for recommended version.");
+                    return null;
+                }
 
-		public ApiLatestVersion GetRecommendedUpdate(string channel, string product, Version currentVersion, Version maxVersion)
-		{
-			try
-			{
-				string version = (maxVersion == null) ? "latest" : GetAvailableVersions(channel, product, currentVersion).Where(v => (v >= currentVersion) && (v <= maxVersion)).Max()?.ToString() ?? maxVersion.ToString();
+                using (WebResponse response = CreateSearchRequest(BuildUri(channel, product, currentVersion, selectedVersion)).GetResponse())
+                using (Stream stream = response.GetResponseStream())
+                using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+                using (JsonTextReader jsonReader = new JsonTextReader(reader)) {
+                    ApiLatestVersion deserializeUpdate = new JsonSerializer().Deserialize<ApiLatestVersion>(jsonReader);
+                    if (string.IsNullOrWhiteSpace(deserializeUpdate.Path) || deserializeUpdate.Version <= currentVersion) {
+                        Log.Debug($"No updates available ({deserializeUpdate.Version} <= {currentVersion}).");
+                        return null;
+                    }
 
-				if (string.IsNullOrWhiteSpace(version))
-				{
-					Log.Debug("No updates available for recommended version.");
-					return null;
-				}
+                    Log.Debug($"New recommended version: {deserializeUpdate.Version}");
+                    deserializeUpdate.FoundOutsideList = selectedOutsideList;
+                    return deserializeUpdate;
+                }
+            } catch (WebException ex) when (ex.Response is HttpWebResponse httpResponse) {
+                try {
+                    ex.Data.Add("Origin", "AutoUpdate");
+                    ex.Data.Add("Url", httpResponse.ResponseUri.AbsoluteUri);
+                    ex.Data.Add("Status",
+                                $"{httpResponse.StatusCode} [({(int)httpResponse.StatusCode}) {httpResponse.StatusDescription}]");
+                    ex.Data.Add("Content-Type", httpResponse.ContentType);
+                    string[] server = httpResponse.Headers.GetValues("Server");
+                    if (server != null && server.Length > 0) {
+                        ex.Data.Add("Server", string.Join(", ", server));
+                    }
 
-				var request = (HttpWebRequest)WebRequest.Create(BuildUri(channel, product, currentVersion, version));
-				request.Accept = "application/json";
-				request.AllowAutoRedirect = true;
+                    switch (httpResponse.StatusCode) {
+                        case HttpStatusCode.NotFound:
+                            // Do not report.
+                            Log.Debug("Product or tag is not available.");
+                            return null;
 
-				using (var response = request.GetResponse())
-				using (var stream = response.GetResponseStream())
-				using (var reader = new StreamReader(stream, Encoding.UTF8))
-				using (var jsonStream = new JsonTextReader(reader))
-				{
-					var serializer = new JsonSerializer();
-					var update = serializer.Deserialize<ApiLatestVersion>(jsonStream);
-					if (string.IsNullOrWhiteSpace(update.Path) || (update.Version <= currentVersion))
-					{
-						Log.Debug($"No updates available ({update.Version} <= {currentVersion}).");
-						return null;
-					}
+                        case HttpStatusCode.NotImplemented:
+                            // Custom (nonstandard) status code returned by the API, but we still rethrow it as a proper .NET exception.
+                            throw new NotImplementedException(httpResponse.StatusDescription, ex);
 
-					Log.Debug($"New recommended version: {update.Version}");
-					return update;
-				}
-			}
-			catch (WebException ex) when (ex.Response is HttpWebResponse webResponse)
-			{
-				try
-				{
-					ex.Data.Add("Origin", "AutoUpdate");
-					ex.Data.Add("Url", webResponse.ResponseUri.AbsoluteUri);
-					ex.Data.Add("Status", $"{webResponse.StatusCode} [({(int)webResponse.StatusCode}) {webResponse.StatusDescription}]");
-					ex.Data.Add("Content-Type", webResponse.ContentType);
-					var server = webResponse.Headers.GetValues("Server");
-					if (server?.Length > 0)
-						ex.Data.Add("Server", string.Join(", ", server));
-
-					switch (webResponse.StatusCode)
-					{
-						case HttpStatusCode.NotFound: // Product or tag not available (404)
-							Log.Debug("Product or tag is not available.");
-							return null;
-
-						case HttpStatusCode.NotImplemented: // Update server not configured (501)
-							throw new NotImplementedException(webResponse.StatusDescription, ex);
-
-						default:
-							throw;
-					}
-				}
-				finally
-				{
-					webResponse?.Dispose();
-				}
-			}
-		}
-
-		#endregion
-	}
+                        default:
+                            // Rethrow exception.
+                            throw;
+                    }
+                } finally {
+                    httpResponse?.Dispose();
+                }
+            }
+        }
+    }
 }
