@@ -491,8 +491,7 @@ namespace Nordalix.AutoUpdate
 					e);
 			}
 
-			var deviceId = Guid.NewGuid();
-			var random = new Random(deviceId.GetHashCode());
+			var random = new Random(Guid.NewGuid().GetHashCode());
 			var failedCheckCount = 0;
 			TimeSpan nextCheckDelay;
 			do
